@@ -7,12 +7,14 @@ using BRAVANIA.Flow.Abstractions.Metadata;
 using BRAVANIA.Flow.Debugging;
 using BRAVANIA.Flow.Events;
 using BRAVANIA.Variable.Abstractions;
+using BRAVANIA.Plugin.SDK.Registration;
 
 namespace Plugin.Platform.Flow.Services.Execution;
 
 /// <summary>
 /// 플로우 런타임 구성 요소들을 생성하고 조립합니다.
 /// </summary>
+[Singleton<FlowRuntimeComposer>]
 internal sealed class FlowRuntimeComposer
 {
     private readonly ILogService _logger;
@@ -83,7 +85,7 @@ internal sealed class FlowRuntimeComposer
         var subFlowExecutor = new FlowSubFlowExecutor(_logger,
             progress: args => _eventBus.GetEvent<PubSubEvent<FlowNodeProgressChangedEvent>>().Publish(new FlowNodeProgressChangedEvent(args)));
         var branchExecutor = new FlowBranchExecutor(_logger, nodeExecutor, debugGate, loopExecutor, parallelExecutor, subFlowExecutor,
-            cycleRestarting: args => _eventBus.GetEvent<PubSubEvent<FlowCycleRestartingEvent>>().Publish(new FlowCycleRestartingEvent(args)));
+            cycleRestart: args => _eventBus.GetEvent<PubSubEvent<FlowCycleRestartingEvent>>().Publish(new FlowCycleRestartingEvent(args)));
         // Loop and parallel executors are built before the branch executor that runs their bodies,
         // so the branch runner is attached afterwards; running a loop or parallel node before
         // these calls has no branch runner to call.
