@@ -116,16 +116,18 @@ public class EngineServiceTests
     public async Task FailedStartupFlowWarnsAndLocksTheRunner()
     {
         using var host = new TestHost();
-        host.Get<IFlowProjectStorageService>().SaveProject(Project("P", Flow("Boot", FlowCategory.SoftwareStartup, rate: 0)), null);
+        host.Get<IFlowProjectStorageService>().SaveProject(
+            Project("P", Flow("Boot", FlowCategory.SoftwareStartup, rate: 0), Flow("OnX", trigger: "X")), null);
         var executed = Executed(host);
 
         await StartAsync(host);
+        host.Get<IFlowEventService>().Trigger("X");
 
-        var runner = host.Get<IStateFlowRunner>();
         Assert.True(host.Log.Has("WARN", "软件启动流程失败"));
-        Assert.True(runner.IsMaintenanceLocked);
-        Assert.False((await runner.RunFlowAsync(Flow("Later"), CancellationToken.None)).Success);
-        Assert.DoesNotContain(executed, line => line.StartsWith("Later/"));
+        Assert.True(host.Get<IStateFlowRunner>().IsMaintenanceLocked);
+        Assert.True(await Until(() => host.Log.Has("WARN", "触发流程 OnX 失败")));
+        Assert.DoesNotContain(executed, line => line.StartsWith("OnX/"));
+        await host.Participant.StopAsync(CancellationToken.None);
     }
 
     [Fact]
@@ -175,31 +177,41 @@ public class EngineServiceTests
     }
 
     [Fact]
-    public async Task FlowWithTriggerEventRunsWhenEventIsTriggered()
+    public async Task EveryFlowWithTheTriggerEventRunsWhenItIsTriggered()
     {
-        using var host = await TriggerHostAsync(Project("P", Flow("OnX", trigger: "X")));
+        using var host = await TriggerHostAsync(Project("P", Flow("OnX", trigger: "X"), Flow("AlsoX", trigger: " X "), Flow("OnY", trigger: "Y")));
         var executed = Executed(host);
 
         host.Get<IFlowEventService>().Trigger("X");
 
-        Assert.True(await Until(() => executed.Contains("OnX/RandomResult")));
+        Assert.True(await Until(() => executed.Contains("OnX/RandomResult") && executed.Contains("AlsoX/RandomResult")));
+        Assert.DoesNotContain("OnY/RandomResult", executed);
         await host.Participant.StopAsync(CancellationToken.None);
     }
 
     [Fact]
-    public async Task StopAsyncStopsTriggers()
+    public async Task StopAsyncEndsTriggeredRunsAndStopsTriggers()
     {
-        using var host = await TriggerHostAsync(Project("P", Flow("OnX", trigger: "X")));
+        var builder = new FlowBuilder("Cycle");
+        var start = builder.Node("Start");
+        var delay = builder.Node("Delay", null, ("DelayMs", "20"));
+        var cycle = builder.Connect(start, delay).Connect(delay, builder.Node("End", null, ("AutoRestart", "true"))).Build();
+        cycle.TriggerEvent = "C";
+        using var host = await TriggerHostAsync(Project("P", cycle, Flow("OnX", trigger: "X")));
         var executed = Executed(host);
+        host.Get<IFlowEventService>().Trigger("C");
+        Assert.True(await Until(() => executed.Count(line => line == "Cycle/End") >= 2));
 
         await host.Participant.StopAsync(CancellationToken.None);
+        await Task.Delay(100);
+        var countAtStop = executed.Count;
         host.Get<IFlowEventService>().Trigger("X");
 
-        Assert.False(await Until(() => !executed.IsEmpty, 300));
+        Assert.False(await Until(() => executed.Count > countAtStop, 300));
     }
 
     [Fact]
-    public async Task ProjectChangeRearmsTriggers()
+    public async Task FlowOfNewlyLoadedProjectRunsOnItsEvent()
     {
         using var host = await TriggerHostAsync(Project("First", Flow("OnX", trigger: "X")));
         var executed = Executed(host);
