@@ -146,13 +146,16 @@ public class ExecutionTests
         var body = counted.Node("Delay", "Body");
         var e1 = counted.Node("End", "E");
         counted.Connect(s1, l1).Connect(l1, body, "Body").Connect(body, l1).Connect(l1, e1, "Done");
+        // The broken loop sits in an outer loop, so each of the three entries runs its body once.
         var broken = new FlowBuilder("broken");
         var s2 = broken.Node("Start", "S");
-        var l2 = broken.Node("Loop", "L", ("Count", "5"));
+        var outer = broken.Node("Loop", "Outer", ("Count", "3"));
+        var l2 = broken.Node("Loop", "L", ("Count", "2"));
         var once = broken.Node("Delay", "Once");
         var brk = broken.Node("Break", "Brk");
         var e2 = broken.Node("End", "E");
-        broken.Connect(s2, l2).Connect(l2, once, "Body").Connect(once, brk).Connect(brk, l2).Connect(l2, e2, "Done");
+        broken.Connect(s2, outer).Connect(outer, l2, "Body").Connect(l2, once, "Body").Connect(once, brk).Connect(brk, l2)
+            .Connect(l2, outer, "Done").Connect(outer, e2, "Done");
         var (first, second) = (counted.Build(), broken.Build());
         var run = await Run.AttachAsync(host, first, second);
 
@@ -163,7 +166,7 @@ public class ExecutionTests
         run.Executed.Clear();
         var broke = await RunAsync(host, second);
         Assert.True(broke.Success, broke.Message);
-        Assert.Equal(["S", "L", "Once", "Brk", "E"], run.Executed);
+        Assert.Equal(["S", "Outer", "L", "Once", "Brk", "L", "Once", "Brk", "L", "Once", "Brk", "E"], run.Executed);
     }
 
     [Fact]
@@ -191,6 +194,25 @@ public class ExecutionTests
         Assert.Equal(2, executed.Count(n => n == "J"));
         Assert.Equal(["After", "E"], executed[^2..]);
         Assert.Single(executed, "After");
+
+        // In a loop body the branches end at the loop node, so the loop runs its count and goes on once.
+        var inLoop = new FlowBuilder("inLoop");
+        var s2 = inLoop.Node("Start", "S");
+        var l = inLoop.Node("Loop", "L", ("Count", "2"));
+        var p2 = inLoop.Node("Parallel", "P");
+        var a2 = inLoop.Node("Delay", "A");
+        var b2 = inLoop.Node("Delay", "B");
+        var j2 = inLoop.Node("Join", "J");
+        var after2 = inLoop.Node("Delay", "After");
+        inLoop.Connect(s2, l).Connect(l, p2, "Body").Connect(p2, a2).Connect(p2, b2).Connect(a2, j2).Connect(b2, j2)
+            .Connect(j2, l).Connect(l, after2, "Done");
+        run.Executed.Clear();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        var looped = await host.Get<IStateFlowRunner>().RunFlowAsync(inLoop.Build(), cts.Token);
+
+        Assert.True(looped.Success, looped.Message);
+        Assert.Equal([2, 2, 1], new[] { "A", "B", "After" }.Select(n => run.Executed.Count(e => e == n)));
     }
 
     [Fact]

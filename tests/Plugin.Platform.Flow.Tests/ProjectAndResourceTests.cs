@@ -144,13 +144,15 @@ public sealed class ProjectAndResourceTests
         using var host = new TestHost();
         var count = new FlowVariable { DataType = "System.Int32", DefaultValue = "5" };
         var empty = new FlowVariable { DataType = "System.Int32" };
+        var blank = new FlowVariable { DataType = "System.Int32", DefaultValue = "" };
         var unknown = new FlowVariable { DataType = "No.Such.Type", DefaultValue = "x" };
 
         await host.Get<IFlowProjectHost>().LoadProjectAsync(
-            new FlowProject { GlobalVariables = { new FlowVariableGroup { Variables = { count, empty, unknown } } } });
+            new FlowProject { GlobalVariables = { new FlowVariableGroup { Variables = { count, empty, blank, unknown } } } });
 
         Assert.Equal(5, count.Value);
         Assert.Null(empty.Value);
+        Assert.Null(blank.Value);
         Assert.Equal("x", unknown.Value);
     }
 

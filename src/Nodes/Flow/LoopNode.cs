@@ -24,4 +24,7 @@ public sealed class LoopNode() : FlowNodeBase("循环")
         _passes = 0;
         return Task.FromResult(FlowNodeResult.Ok("Done"));
     }
+
+    /// <summary>循环被跳出时调用：下次进入时重新计数。</summary>
+    internal void Reset() => _passes = 0;
 }

@@ -159,8 +159,9 @@ internal sealed class FlowBranchExecutor
             {
                 ct.ThrowIfCancellationRequested();
                 // Parallel hands the rest of this branch to the parallel executor and returns its
-                // result; this walk does not continue past the parallel node.
-                return await _parallelExecutor.ExecuteAsync(session, currentNodeId, result.ParallelPorts, ct).ConfigureAwait(false);
+                // result; this walk does not continue past the parallel node, and the branches
+                // stop at this walk's boundary.
+                return await _parallelExecutor.ExecuteAsync(session, currentNodeId, result.ParallelPorts, ct, stopBeforeNodeId).ConfigureAwait(false);
             }
 
             // Loop 节点：Body 端口时执行循环体，随后沿 Done 继续；其他端口直接路由

@@ -1,6 +1,7 @@
 using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Flow.Models;
 using BRAVANIA.Flow.Serialization;
+using Plugin.Platform.Flow.Nodes.Flow;
 
 namespace Plugin.Platform.Flow.Services.Execution;
 
@@ -97,9 +98,10 @@ internal sealed class FlowLoopExecutor
                 return bodyResult;
             }
             // A successful result whose message is exactly "LoopBreak" ends the loop at once
-            // without re-evaluating the loop node.
+            // without re-evaluating the loop node; its pass count starts over for the next entry.
             if (bodyResult.Message == "LoopBreak")
             {
+                (session.NodeInstances.GetValueOrDefault(loopNodeId) as LoopNode)?.Reset();
                 return bodyResult;
             }
 

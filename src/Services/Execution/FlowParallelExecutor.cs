@@ -11,7 +11,7 @@ namespace Plugin.Platform.Flow.Services.Execution;
 internal sealed class FlowParallelExecutor
 {
     private readonly ILogService _logger;
-    private Func<FlowRunSession, Guid, Task<FlowResult>>? _executeBranch;
+    private Func<FlowRunSession, Guid, Guid?, Task<FlowResult>>? _executeBranch;
 
     public FlowParallelExecutor(ILogService logger)
     {
@@ -20,7 +20,7 @@ internal sealed class FlowParallelExecutor
 
     /// <summary>后续绑定分支执行委托（打破构造函数循环依赖）</summary>
     public void Attach(
-        Func<FlowRunSession, Guid, Task<FlowResult>> executeBranch)
+        Func<FlowRunSession, Guid, Guid?, Task<FlowResult>> executeBranch)
     {
         _executeBranch = executeBranch ?? throw new ArgumentNullException(nameof(executeBranch));
     }
@@ -28,12 +28,15 @@ internal sealed class FlowParallelExecutor
     /// <summary>
     /// Execute all branches from a Parallel node concurrently (Task.WhenAll).
     /// Returns the first failed branch result, or success when all branches complete.
+    /// Branches stop before <paramref name="stopBeforeNodeId"/>, the boundary of the scope the
+    /// parallel node runs in, so a parallel node in a loop body ends at its loop node.
     /// </summary>
     public async Task<FlowResult> ExecuteAsync(
         FlowRunSession session,
         Guid parallelNodeId,
         List<string> parallelPorts,
-        CancellationToken ct)
+        CancellationToken ct,
+        Guid? stopBeforeNodeId = null)
     {
         ct.ThrowIfCancellationRequested();
         var flow = session.Flow;
@@ -95,7 +98,7 @@ internal sealed class FlowParallelExecutor
         if (targets.Count == 1)
         {
             ct.ThrowIfCancellationRequested();
-            return await _executeBranch(session, targets[0]).ConfigureAwait(false);
+            return await _executeBranch(session, targets[0], stopBeforeNodeId).ConfigureAwait(false);
         }
 
         // Count-based auto-detection of join semantics.
@@ -137,7 +140,7 @@ internal sealed class FlowParallelExecutor
             tasks[i] = Task.Run(async () =>
             {
                 ct.ThrowIfCancellationRequested();
-                return await _executeBranch(branchSession, targetId).ConfigureAwait(false);
+                return await _executeBranch(branchSession, targetId, stopBeforeNodeId).ConfigureAwait(false);
             }, ct);
         }
 

@@ -90,7 +90,9 @@ internal sealed class FlowRuntimeComposer
         // so the branch runner is attached afterwards; running a loop or parallel node before
         // these calls has no branch runner to call.
         loopExecutor.Attach(branchExecutor.ExecuteUntilAsync);
-        parallelExecutor.Attach(branchExecutor.ExecuteAsync);
+        parallelExecutor.Attach((session, startNodeId, stopBeforeNodeId) => stopBeforeNodeId is { } boundary
+            ? branchExecutor.ExecuteUntilAsync(session, startNodeId, boundary)
+            : branchExecutor.ExecuteAsync(session, startNodeId));
 
         var coordinator = new FlowRunCoordinator(branchExecutor, nodeFactory);
         // Sub-flows run through the same coordinator as top-level flows, so nested flows use the

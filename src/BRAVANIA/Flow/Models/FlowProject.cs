@@ -67,7 +67,8 @@ public sealed class FlowProject
     }
 
     /// <summary>
-    /// 以默认值初始化各变量的当前值：按 DataType 转换（不变区域性），空默认值保持 null。
+    /// 以默认值初始化各变量的当前值：按 DataType 转换（不变区域性），null 默认值保持 null，
+    /// 非字符串类型的空白默认值也为 null。
     /// </summary>
     public void InitializeVariables()
     {
@@ -79,10 +80,13 @@ public sealed class FlowProject
             }
 
             var clrType = string.IsNullOrWhiteSpace(variable.DataType) ? null : Type.GetType(variable.DataType);
-            // An unknown type keeps the default text as it is.
+            // An unknown type keeps the default text as it is; a blank default of a non-string type has
+            // no value to convert, so it stays null.
             variable.Value = variable.DefaultValue is null || clrType is null
                 ? variable.DefaultValue
-                : TypeDescriptor.GetConverter(clrType).ConvertFromString(null, CultureInfo.InvariantCulture, variable.DefaultValue);
+                : string.IsNullOrWhiteSpace(variable.DefaultValue) && clrType != typeof(string)
+                    ? null
+                    : TypeDescriptor.GetConverter(clrType).ConvertFromString(null, CultureInfo.InvariantCulture, variable.DefaultValue);
         }
     }
 }
