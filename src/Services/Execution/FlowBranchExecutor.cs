@@ -139,10 +139,10 @@ internal sealed class FlowBranchExecutor
 
             if (result.IsRestart)
             {
-                var restartNext = HandleRestart(session, graph, flow, flowPrefix, ref step, out var restartNext2);
-                if (restartNext is not null) return restartNext;
+                var restartResult = HandleRestart(session, graph, flow, flowPrefix, ref step, out var nextAfterRestart);
+                if (restartResult is not null) return restartResult;
                 ct.ThrowIfCancellationRequested();
-                currentNodeId = restartNext2;
+                currentNodeId = nextAfterRestart;
                 continue;
             }
 
@@ -197,11 +197,10 @@ internal sealed class FlowBranchExecutor
 
             // Routing with no matching connection ends the run: it fails if the node has other
             // outgoing ports, and succeeds if the node has no outgoing connections at all.
-            var nextNodeId = RouteNext(session, graph, currentNodeId, result.NextPortName ?? "Out", flowPrefix, incrementStep: true, ref step, out var nextNodeId2);
-            if (nextNodeId is not null) return nextNodeId;
+            var routeResult = RouteNext(session, graph, currentNodeId, result.NextPortName ?? "Out", flowPrefix, incrementStep: true, ref step, out var nextNodeId);
+            if (routeResult is not null) return routeResult;
             ct.ThrowIfCancellationRequested();
-            currentNodeId = nextNodeId2;
-            node = null!;
+            currentNodeId = nextNodeId;
         }
 
         return FlowResult.Fail("流程执行被取消");
@@ -366,8 +365,8 @@ internal sealed class FlowBranchExecutor
             return LoopWalk.ContinueTo(doneNext.Value, step);
         }
 
-        var doneNextPort = graph.ResolveNext(currentNodeId, outputPort);
-        if (!doneNextPort.HasValue)
+        var outputNext = graph.ResolveNext(currentNodeId, outputPort);
+        if (!outputNext.HasValue)
         {
             var routeFailure = CreateUnmatchedPortFailure(session, graph, currentNodeId, outputPort, flowPrefix);
             return LoopWalk.Stop(routeFailure ?? FlowResult.Ok("流程执行完成"), step);
@@ -376,7 +375,7 @@ internal sealed class FlowBranchExecutor
         ct.ThrowIfCancellationRequested();
         var limit = AdvanceAndCheckLimit(ref step);
         if (limit is not null) return LoopWalk.Stop(limit, step);
-        return LoopWalk.ContinueTo(doneNextPort.Value, step);
+        return LoopWalk.ContinueTo(outputNext.Value, step);
     }
 
     private async Task<FlowResult?> HandleSubFlowAsync(
