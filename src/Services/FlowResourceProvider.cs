@@ -33,7 +33,7 @@ public sealed class FlowResourceProvider
         _projectHost.ProjectChanged += OnProjectChanged;
     }
 
-    // ---------- IResourceResolver ----------
+    // ---------- ISystemResourceProvider ----------
 
     /// <inheritdoc />
     public string Name => "Flows";
@@ -68,10 +68,10 @@ public sealed class FlowResourceProvider
         if (project is not null)
         {
             return EnumerateAll(project)
-                .Where(item => item.Item1.Id != Guid.Empty)
-                .GroupBy(item => item.Item1.Name, StringComparer.OrdinalIgnoreCase)
+                .Where(item => item.Flow.Id != Guid.Empty)
+                .GroupBy(item => item.Flow.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(group => group.First())
-                .Select(item => new ResourceRow(item.Item1.Name, item.Item2, "Flow"));
+                .Select(item => new ResourceRow(item.Flow.Name, item.Qualified, "Flow"));
         }
 
         return Array.Empty<ResourceRow>();
@@ -96,7 +96,7 @@ public sealed class FlowResourceProvider
     public bool TryResolve(string path, out FlowDef? value)
     {
         var item = Find(path);
-        value = item?.Item1;
+        value = item?.Flow;
         return item is not null;
     }
 
@@ -140,9 +140,9 @@ public sealed class FlowResourceProvider
             var flows = EnumerateAll(project).ToArray();
 
             // 设备流程 - 如果需要，则构建设备流程目录树
-            var deviceFlows = flows.Where(item => item.Item3 is null)
-                .OrderBy(item => item.Item1.Category)
-                .ThenBy(item => item.Item1.Name)
+            var deviceFlows = flows.Where(item => item.Owner is null)
+                .OrderBy(item => item.Flow.Category)
+                .ThenBy(item => item.Flow.Name)
                 .ToArray();
 
             if (deviceFlows.Length > 0)
@@ -155,7 +155,7 @@ public sealed class FlowResourceProvider
 
                 foreach (var item in deviceFlows)
                 {
-                    deviceRoot.Children.Add(BuildFlowNode(item.Item1, "Device"));
+                    deviceRoot.Children.Add(BuildFlowNode(item.Flow, "Device"));
                 }
 
                 projectNode.Children.Add(deviceRoot);
@@ -177,15 +177,15 @@ public sealed class FlowResourceProvider
                     };
                     AddMetadata(stationNode, "StationId", station.Id.ToString("D"), typeof(Guid).FullName!);
 
-                    foreach (var flow in flows
-                        .Where(item => item.Item3 == station)
-                        .OrderBy(item => item.Item1.Category)
-                        .ThenBy(item => item.Item1.Name))
+                    foreach (var stationFlow in flows
+                        .Where(item => item.Owner == station)
+                        .OrderBy(item => item.Flow.Category)
+                        .ThenBy(item => item.Flow.Name))
                     {
-                        stationNode.Children.Add(BuildFlowNode(flow.Item1, station.Name));
+                        stationNode.Children.Add(BuildFlowNode(stationFlow.Flow, station.Name));
                     }
 
-                    foreach (var variableGroup in station.LocalVariables.OrderBy(variable => variable.Name))
+                    foreach (var variableGroup in station.LocalVariables.OrderBy(group => group.Name))
                     {
                         stationNode.Children.Add(BuildVariablesFolder(
                             FirstNonEmpty(variableGroup.Name, variableGroup.Id.ToString("N")),
@@ -225,7 +225,7 @@ public sealed class FlowResourceProvider
         FlowProject? project = _projectHost.CurrentProject;
         if (project is null || string.IsNullOrWhiteSpace(path)) return null;
         var match = EnumerateAll(project).FirstOrDefault(item =>
-            string.Equals(item.Item1.Name, path, StringComparison.OrdinalIgnoreCase));
+            string.Equals(item.Flow.Name, path, StringComparison.OrdinalIgnoreCase));
         return match.Flow is null ? null : match;
     }
 
