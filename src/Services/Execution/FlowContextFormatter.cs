@@ -68,12 +68,12 @@ internal static class FlowContextFormatter
         // left out.
         var stationName = (flow is not null ? project?.FindStationByFlow(flow.Id)?.Name : null)?.Trim();
         var flowName = flow?.Name?.Trim();
-        var node = nodeName?.Trim();
+        var stepName = nodeName?.Trim();
 
         var segments = new List<string>(3);
         if (!string.IsNullOrWhiteSpace(stationName)) segments.Add($"工站「{stationName}」");
         if (!string.IsNullOrWhiteSpace(flowName)) segments.Add($"流程「{flowName}」");
-        if (!string.IsNullOrWhiteSpace(node)) segments.Add($"步骤「{node}」");
+        if (!string.IsNullOrWhiteSpace(stepName)) segments.Add($"步骤「{stepName}」");
         return string.Concat(segments);
     }
 }

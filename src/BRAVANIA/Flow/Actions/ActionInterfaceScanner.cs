@@ -80,13 +80,13 @@ internal static class ActionInterfaceScanner
         var argsType = parameters[0].ParameterType;
         if (!argsType.IsClass || argsType == typeof(string))
             throw new InvalidOperationException($"动作 {method.Name} 的业务参数必须是 class/record。");
-        foreach (var field in argsType.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+        foreach (var property in argsType.GetProperties(BindingFlags.Public | BindingFlags.Instance))
         {
             // Nullable wrappers are unwrapped, so int? passes wherever int does.
-            var fieldType = Nullable.GetUnderlyingType(field.PropertyType) ?? field.PropertyType;
-            if (!fieldType.IsPrimitive && !fieldType.IsEnum && fieldType != typeof(string)
-                && fieldType != typeof(decimal) && fieldType != typeof(Guid) && fieldType != typeof(DateTime))
-                throw new InvalidOperationException($"动作 {method.Name} 的参数属性 {field.Name} 不支持类型 {fieldType.Name}。");
+            var propertyType = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            if (!propertyType.IsPrimitive && !propertyType.IsEnum && propertyType != typeof(string)
+                && propertyType != typeof(decimal) && propertyType != typeof(Guid) && propertyType != typeof(DateTime))
+                throw new InvalidOperationException($"动作 {method.Name} 的参数属性 {property.Name} 不支持类型 {propertyType.Name}。");
         }
 
         return argsType;
