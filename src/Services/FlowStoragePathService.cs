@@ -30,39 +30,23 @@ public sealed class FlowStoragePathService : IFlowStoragePathService
 
     /// <inheritdoc />
     public string ProjectDir(string projectName)
-    {
-        string safeName = SanitizeName(projectName);
-        return _storagePathService.GetDataPath("Flow", "Projects", safeName);
-    }
+        => _storagePathService.GetDataPath("Flow", "Projects", SanitizeName(projectName));
 
     /// <inheritdoc />
     public string ProjectIndexJson(string projectName)
-    {
-        string projectDir = ProjectDir(projectName);
-        return Path.Combine(projectDir, "project.json");
-    }
+        => Path.Combine(ProjectDir(projectName), "project.json");
 
     /// <inheritdoc />
     public string FlowsDir(string projectName)
-    {
-        string projectDir = ProjectDir(projectName);
-        return Path.Combine(projectDir, "flows");
-    }
+        => Path.Combine(ProjectDir(projectName), "flows");
 
     /// <inheritdoc />
     public string FlowJson(string projectName, string flowName)
-    {
-        string flowsDir = FlowsDir(projectName);
-        string safeFlowName = SanitizeName(flowName);
-        return Path.Combine(flowsDir, $"{safeFlowName}.flow.json");
-    }
+        => Path.Combine(FlowsDir(projectName), $"{SanitizeName(flowName)}.flow.json");
 
     /// <inheritdoc />
     public string GlobalVariablesJson(string projectName)
-    {
-        string projectDir = ProjectDir(projectName);
-        return Path.Combine(projectDir, "variables", "global.vars.json");
-    }
+        => Path.Combine(ProjectDir(projectName), "variables", "global.vars.json");
 
     /// <summary>
     /// 规范化名称：为空或仅含空白时使用默认名称，否则去除首尾空白。

@@ -105,8 +105,7 @@ internal sealed class FlowProjectHost : IFlowProjectHost
         try
         {
             ct.ThrowIfCancellationRequested();
-            var loaded = _projectStorage.LoadProject(path);
-            return Task.FromResult(loaded);
+            return Task.FromResult(_projectStorage.LoadProject(path));
         }
         catch (Exception ex)
         {
