@@ -6,7 +6,7 @@ using Plugin.Platform.Flow.Nodes.Flow;
 namespace Plugin.Platform.Flow.Services.Execution;
 
 /// <summary>
-/// Loop body executor: extracts loop iteration logic from FlowExecutionService.
+/// Loop body executor: runs a loop node's body and re-evaluates the node after each pass.
 /// Receives session explicitly instead of reading mutable state, supporting concurrent execution.
 /// </summary>
 internal sealed class FlowLoopExecutor

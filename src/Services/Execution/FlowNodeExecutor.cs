@@ -6,7 +6,7 @@ using BRAVANIA.Core.Abstractions;
 namespace Plugin.Platform.Flow.Services.Execution;
 
 /// <summary>
-/// Unified node execution kernel: merges ExecuteNodeInternalAsync + ExecuteNodeFastAsync duplicated logic.
+/// Unified node execution kernel for full runs and for loop node re-evaluation.
 /// Behavior differences are controlled via Options.
 ///
 /// Execution flow:
@@ -202,7 +202,7 @@ internal sealed class FlowNodeExecutorOptions
     /// <summary>Whether to update context.CurrentNodeId/CurrentNodeName before execution.</summary>
     public bool UpdateContextCurrentNode { get; init; } = true;
 
-    /// <summary>Default: full execution (equivalent to original ExecuteNodeInternalAsync)</summary>
+    /// <summary>Default: full execution</summary>
     public static FlowNodeExecutorOptions Full { get; } = new()
     {
         EmitEvents = true,

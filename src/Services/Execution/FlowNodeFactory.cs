@@ -8,7 +8,6 @@ namespace Plugin.Platform.Flow.Services.Execution;
 
 /// <summary>
 /// Node factory: creates node instances and builds node data from flow definition.
-/// Extracted as execution-internal service; no longer a public Service.
 /// </summary>
 internal sealed class FlowNodeFactory
 {

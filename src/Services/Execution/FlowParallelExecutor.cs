@@ -5,7 +5,7 @@ using BRAVANIA.Flow.Serialization;
 namespace Plugin.Platform.Flow.Services.Execution;
 
 /// <summary>
-/// Parallel branch executor: extracts Task.WhenAll-based parallel execution from FlowExecutionService.
+/// Parallel branch executor: runs the branches of a parallel node together with Task.WhenAll.
 /// Receives session explicitly instead of reading mutable state, supporting concurrent flow execution.
 /// </summary>
 internal sealed class FlowParallelExecutor

@@ -7,7 +7,6 @@ namespace Plugin.Platform.Flow.Services.Execution;
 
 /// <summary>
 /// Flow project host: stores the current project in memory and provides async open / save.
-/// Replaces the static FlowProjectManager — enables concurrency and eliminates global state.
 /// </summary>
 [Singleton<IFlowProjectHost>]
 internal sealed class FlowProjectHost : IFlowProjectHost
