@@ -1,5 +1,4 @@
 // Stand-in for the host platform: the plug-in SDK contracts that the host loads plug-ins through.
-using BRAVANIA.Plugin.SDK;
 
 namespace BRAVANIA.Plugin.SDK
 {

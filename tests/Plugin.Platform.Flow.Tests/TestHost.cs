@@ -4,7 +4,6 @@ using BRAVANIA.Flow.Models;
 using BRAVANIA.Plugin.SDK;
 using Host.Stubs;
 using Microsoft.Extensions.DependencyInjection;
-using Plugin.Platform.Flow;
 
 namespace Plugin.Platform.Flow.Tests;
 
