@@ -160,11 +160,11 @@ internal sealed class FlowParallelExecutor
         ct.ThrowIfCancellationRequested();
         // Results come back in target order, so the first failure in target order is returned, not
         // the earliest one in time.
-        foreach (var r in results)
+        foreach (var branchResult in results)
         {
-            if (!r.Success)
+            if (!branchResult.Success)
             {
-                return r;
+                return branchResult;
             }
         }
 
